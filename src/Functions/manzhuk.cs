@@ -191,7 +191,7 @@ namespace SADEL.Functions
             // When ncon is 0, the first output target is reset to one step after the start.
             if (ncon == 0)
             {
-                tkp = deltatp;
+                tkp = tstartp + deltatp;
             }
 
             if (t > tendp)
@@ -203,9 +203,9 @@ namespace SADEL.Functions
             // the previous call.
             if (t == tkp || (t > tkp && tlast < tkp))
             {
-                // The row is t/deltatp, truncated. Rows that would fall outside sol are dropped,
-                // but the target still advances.
-                int iter = (int)(t / deltatp);
+                // The row is the number of output steps from tmin, rounded. Rows that would fall
+                // outside sol are dropped, but the target still advances.
+                int iter = (int)Math.Round((t - tstartp) / deltatp);
                 if (iter < ctx.sol.GetLength(0))
                 {
                     ctx.sol[iter, 0] = t;
@@ -219,6 +219,8 @@ namespace SADEL.Functions
             }
 
             tlast = t;
+            // The solver stops its next step on tkv, which it resets before every attempt.
+            tkv = tkp;
         }
 
         #region IFunction Implementation
