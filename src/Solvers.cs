@@ -1867,7 +1867,7 @@ namespace SADEL {
                 // Reaching the minimum step ends the integration, which then reports ier and calls
                 // fout with ncon = -1.
                 if (h <= hmn)
-                    goto L31;
+                    goto L32;
                 if (retMode == 1)
                     mode = 1;
                 if (retMode == 2)
