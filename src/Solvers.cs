@@ -1360,7 +1360,7 @@ namespace SADEL {
                 fct(z, px, f, rj1, rj2, n, m, tMid, h, ncon, ref nbad, ip, obj);
                 if (nbad != 0) goto L24;
                 L16 : ;
-                // The derivative Jacobian rj1 (indexed j*n+i) is packed column by column into n12.
+                // The derivative Jacobian rj1 (indexed i*n+j) is packed column by column into n12.
                 // Its m columns of length n are followed directly by the n columns of rj2 at n13,
                 // since n13 = n12 + n*m and k1 simply keeps counting.
                 k1 = 1;

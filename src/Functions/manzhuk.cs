@@ -24,8 +24,8 @@ namespace SADEL.Functions
         static double[] f = new double[50];
         static int[] ip = new int[10000];
         /// <summary>
-        /// Jacobians are stored at j*n+i with i and j starting at 1. For n=m=49 the top index is
-        /// 49*49+49=2450, which is within 2500.
+        /// Jacobians are stored row by row, element (i, j) at i*n+j with i and j starting at 1.
+        /// For n=m=49 the top index is 49*49+49=2450, which is within 2500.
         /// </summary>
         static double[] rj1 = new double[2500];
         static double[] rj2 = new double[2500];
@@ -130,9 +130,9 @@ namespace SADEL.Functions
                 {
                     for (int j = 1; j <= m; j++)
                     {
-                        // J1 must return n rows by m columns. Each column j is stored as a block
-                        // starting at offset j*n.
-                        rj1[j * n + i] = retJ1.unit[i - 1, j - 1].obj.ToDouble();
+                        // J1 must return n rows by m columns. Each row i is stored as a block
+                        // starting at offset i*n, as the solver reads it.
+                        rj1[i * n + j] = retJ1.unit[i - 1, j - 1].obj.ToDouble();
                     }
                 }
 
@@ -149,7 +149,7 @@ namespace SADEL.Functions
                         for (int j = 1; j <= n; j++)
                         {
                             // J2 must be n×n and is stored the same way as rj1.
-                            rj2[j * n + i] = retJ2.unit[i - 1, j - 1].obj.ToDouble();
+                            rj2[i * n + j] = retJ2.unit[i - 1, j - 1].obj.ToDouble();
                         }
                     }
                 }

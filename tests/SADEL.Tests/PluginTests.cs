@@ -168,9 +168,10 @@ namespace SADEL.Tests
         [Fact]
         public void DaeWithJ1AndJ2()
         {
-            Define("t z px G/3", G);
-            Define("t z px J1/3", "1 0 2 1 mat/4");
-            Define("t z px J2/3", "1 0 -2 1 2 2 mat/6");
+            // G = [px1 + z1; z2 - z1 + px1]: the same solution, with px1 in the algebraic row.
+            Define("t z px G/3", "px 1 el/2 z 1 el/2 +:2 z 2 el/2 z 1 el/2 -:2 px 1 el/2 +:2 2 1 mat/4");
+            Define("t z px J1/3", "1 1 2 1 mat/4");
+            Define("t z px J2/3", "1 0 -1 1 2 2 mat/6");
 
             CheckDae(Manzhuk("1 2 2 1 mat/4", "0", "5", "4", "G", "J1", "J2"));
         }
