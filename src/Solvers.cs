@@ -1575,8 +1575,8 @@ namespace SADEL {
                     w1 = fabs(z1[i]);
                     if (w1 > tiny) w = w / w1;
                     if (w <= epsMach && w1 > tiny) ar[i + n29] = zero;
-                    // The second half of n34 and n35 holds the endpoint stage's previous
-                    // corrections, hence the offset n.
+                    // The endpoint stage's previous corrections follow the midpoint ones: after n
+                    // values in n34, hence the offset n, and after m values in n35 (offset m below).
                     if (ip[1] >= 3 && ar[n + i + n34] == zero) ar[i + n29] = zero;
                 }
                 for (i = 1; i <= m; i++)
@@ -1590,7 +1590,7 @@ namespace SADEL {
                     w3 = fabs(ar[i + n27]);
                     if (w2 > tiny) w3 = w3 / w2;
                     if (w3 <= epsMach && w2 > tiny) ar[i + n27] = zero;
-                    if (ip[1] >= 3 && ar[n + i + n35] == zero) ar[i + n27] = zero;
+                    if (ip[1] >= 3 && ar[m + i + n35] == zero) ar[i + n27] = zero;
                 }
                 for (i = 1; i <= n; i++)
                 {

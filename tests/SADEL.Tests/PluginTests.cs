@@ -163,6 +163,15 @@ namespace SADEL.Tests
             Define("t z px J1/3", "1 0 2 1 mat/4");
 
             CheckDae(Manzhuk("1 2 2 1 mat/4", "0", "5", "4", "G", "J1"));
+
+            // In a new worksheet (no ier written back), px1 + px1^3 = -z1 with two algebraic
+            // components: px1 must satisfy G in every row.
+            store = new Store();
+            Define("t z px G/3", "px 1 el/2 px 1 el/2 3 ^:2 +:2 z 1 el/2 +:2 z 2 el/2 1 -:2 z 3 el/2 z 1 el/2 2 ^:2 -:2 3 1 mat/5");
+            Define("t z px J1/3", "1 3 px 1 el/2 2 ^:2 *:2 +:2 0 0 3 1 mat/5");
+            double[,] sol = Manzhuk("10 1 100 3 1 mat/5", "0", "5", "4", "G", "J1");
+            for (int i = 1; i < 5; i++)
+                Assert.Equal(0, sol[i, 4] + Math.Pow(sol[i, 4], 3) + sol[i, 1], 1e-5);
         }
 
         [Fact]
