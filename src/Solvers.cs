@@ -1864,8 +1864,9 @@ namespace SADEL {
                 if (nbad == 2 && h <= 2.0 * hmn)
                     goto L20;
                 L28 : ;
-                // Reaching the minimum step ends the integration, which then reports ier and calls
-                // fout with ncon = -1.
+                // Reaching the minimum step ends the integration, which then reports ier (7 unless
+                // a singular matrix set 8) and calls fout with ncon = -1.
+                if (h <= hmn && ier == 0) ier = 7;
                 if (h <= hmn)
                     goto L32;
                 if (retMode == 1)

@@ -208,6 +208,30 @@ namespace SADEL.Tests
         }
 
         [Fact]
+        public void FailedStepAtTheMinimumStepEndsWithIer7AndTellsFout()
+        {
+            // x' = -x from 1, with equations that cannot be evaluated beyond t = 1 (nbad = 1).
+            double[] z = { 0, 1 }, px = new double[2], z1 = new double[2], xp1 = new double[2], f = new double[2];
+            double tkv = 0, tEnd = 0;
+            int nbad = 0, ier = 0, endNcon = 0;
+
+            Solvers.manzhuk(z, px, z1, xp1, f, new double[3], new double[3], 0, 0, 2, 0, 1e-6, 0.1, 0.001, ref tkv, 1, 1, 3, 0, ref nbad, ref ier, new int[30],
+                (double[] x, double[] p, double[] g, double[] j1, double[] j2, int n, int m, double t, double h, int ncon, ref int bad, int[] ip, object obj) =>
+                {
+                    if (t > 1) bad = 1;
+                    g[1] = p[1] + x[1]; j1[2] = 1; j2[2] = 1;
+                },
+                (double[] x, double[] p, int n, int m, double t, double t0, double tk, double h, ref double next, int ncon, int[] ip, object obj) =>
+                {
+                    endNcon = ncon; tEnd = t; next = tk;
+                }, null);
+
+            Assert.Equal(7, ier);
+            Assert.Equal(-1, endNcon);
+            Assert.Equal(1, tEnd, 1e-5);
+        }
+
+        [Fact]
         public void CheckedMistakesThrowTheirMessages()
         {
             Assert.Equal("D not defined.", Assert.Throws<Exception>(() => Manzhuk("1 0 2 1 mat/4", "0", "10", "9", "D")).Message);
