@@ -329,6 +329,9 @@ namespace SADEL.Functions
             bool rj1used = (args.GetLength(0) == 6 || args.GetLength(0) == 7);
             bool rj2used = (args.GetLength(0) == 7);
 
+            if (rj1used && gfunc.ArgsCount < 3)
+                throw new Exception(gfunc + " - required form is G(t,z,px[,...]).");
+
             Entry j1func = new Entry(Term.Empty);
             if (rj1used)
             {
@@ -349,8 +352,8 @@ namespace SADEL.Functions
                     j1func = new Entry(j1func.Text, TermType.Function, def.Variables.Select(v => new Entry(v)).ToArray());
                 }
 
-                if (j1func.ArgsCount < 2)
-                    throw new Exception(j1func + " - required form is J1(t,x[,...]).");
+                if (j1func.ArgsCount < 3)
+                    throw new Exception(j1func + " - required form is J1(t,z,px[,...]).");
             }
 
             Entry j2func = new Entry(Term.Empty);
@@ -373,8 +376,8 @@ namespace SADEL.Functions
                     j2func = new Entry(j2func.Text, TermType.Function, def.Variables.Select(v => new Entry(v)).ToArray());
                 }
 
-                if (j2func.ArgsCount < 2)
-                    throw new Exception(j2func + " - required form is J1(t,x[,...]).");
+                if (j2func.ArgsCount < 3)
+                    throw new Exception(j2func + " - required form is J2(t,z,px[,...]).");
             }
 
             var ticsevaluated = ((TMatrix)Computation.NumericCalculation(ticsentry, store).obj);

@@ -238,11 +238,12 @@ namespace SADEL.Tests
 
             Define("t D1/1", "t");
             Define("t x D/2", D);
+            Define("t z px G/3", G);
             Define("t z px J1/3", "1 0 2 1 mat/4");
 
             Assert.EndsWith("required form is D(t,x[,...]).", Assert.Throws<Exception>(() => Manzhuk("1 0 2 1 mat/4", "0", "10", "9", "D1")).Message);
             Assert.Equal("ics size not equal the D size.", Assert.Throws<Exception>(() => Manzhuk("1 0 0 3 1 mat/5", "0", "10", "9", "D")).Message);
-            Assert.Equal("ics size not equal the J1 rows.", Assert.Throws<Exception>(() => Manzhuk("1 0 0 3 1 mat/5", "0", "5", "4", "D", "J1")).Message);
+            Assert.Equal("ics size not equal the J1 rows.", Assert.Throws<Exception>(() => Manzhuk("1 0 0 3 1 mat/5", "0", "5", "4", "G", "J1")).Message);
         }
 
         [Fact]
