@@ -234,11 +234,11 @@ namespace SADEL.Functions
                 case 6:
                     // Uses English as the fallback when the requested language has no entry.
                     description = _description6.Find(x => x.Key.Equals("ENG")).Value;
-                    foreach (var test in _description6)
+                    foreach (var pair in _description6)
                     {
-                        if (test.Key.Equals(lang))
+                        if (pair.Key.Equals(lang))
                         {
-                            description = test.Value;
+                            description = pair.Value;
                         }
                     }
                     ai.AddRange(new ArgumentInfo[] { 
@@ -252,11 +252,11 @@ namespace SADEL.Functions
                     break;
                 case 7:
                     description = _description7.Find(x => x.Key.Equals("ENG")).Value;
-                    foreach (var test in _description7)
+                    foreach (var pair in _description7)
                     {
-                        if (test.Key.Equals(lang))
+                        if (pair.Key.Equals(lang))
                         {
-                            description = test.Value;
+                            description = pair.Value;
                         }
                     }
                     ai.AddRange(new ArgumentInfo[] { 
@@ -271,11 +271,11 @@ namespace SADEL.Functions
                     break;
                 default:
                     description = _description5.Find(x => x.Key.Equals("ENG")).Value;
-                    foreach (var test in _description5)
+                    foreach (var pair in _description5)
                     {
-                        if (test.Key.Equals(lang))
+                        if (pair.Key.Equals(lang))
                         {
-                            description = test.Value;
+                            description = pair.Value;
                         }
                     }
                     ai.AddRange(new ArgumentInfo[] { 
@@ -295,10 +295,9 @@ namespace SADEL.Functions
         {
             var store = context;
 
-            // args[1] becomes the start time and args[2] the end time, as used at 629 and 630.
-            Entry ticsentry = Computation.Preprocessing(Entry.Create(args[0]), store);
-            Entry tendentry = Computation.Preprocessing(Entry.Create(args[1]), store);
-            Entry tstartentry = Computation.Preprocessing(Entry.Create(args[2]), store);
+            Entry icsentry = Computation.Preprocessing(Entry.Create(args[0]), store);
+            Entry tminentry = Computation.Preprocessing(Entry.Create(args[1]), store);
+            Entry tmaxentry = Computation.Preprocessing(Entry.Create(args[2]), store);
             Entry intvlsentry = Computation.Preprocessing(Entry.Create(args[3]), store);
             Entry gfunc = Entry.Create(args[4]);
 
@@ -380,22 +379,22 @@ namespace SADEL.Functions
                     throw new Exception(j2func + " - required form is J2(t,z,px[,...]).");
             }
 
-            var ticsevaluated = ((TMatrix)Computation.NumericCalculation(ticsentry, store).obj);
-            int ticsrows = ticsevaluated.unit.GetLength(0);
+            var icsevaluated = ((TMatrix)Computation.NumericCalculation(icsentry, store).obj);
+            int icsrows = icsevaluated.unit.GetLength(0);
 
             if (rj1used)
             {
                 // Probe call at t=0 with ics in both slots, made only to read the size of J1,
                 // which sets n and m.
                 j1func.Items[0] = new Entry("0");
-                j1func.Items[1] = ticsentry;
-                j1func.Items[2] = ticsentry;
+                j1func.Items[1] = icsentry;
+                j1func.Items[2] = icsentry;
                 var j1evaluated = ((TMatrix)Computation.NumericCalculation(j1func, context).obj);
 
                 int j1rows = j1evaluated.unit.GetLength(0);
                 int j1cols = j1evaluated.unit.GetLength(1);
 
-                if (ticsrows != j1rows)
+                if (icsrows != j1rows)
                 {
                     throw new Exception("ics size not equal the J1 rows.");
                 }
@@ -408,12 +407,12 @@ namespace SADEL.Functions
                 // Probe call of D at t=0 on ics. Its row count must equal that of ics, and it sets
                 // n = m.
                 gfunc.Items[0] = new Entry("0");
-                gfunc.Items[1] = ticsentry;
+                gfunc.Items[1] = icsentry;
                 var gevaluated = ((TMatrix)Computation.NumericCalculation(gfunc, context).obj);
 
                 int grows = gevaluated.unit.GetLength(0);
 
-                if (ticsrows != grows)
+                if (icsrows != grows)
                 {
                     throw new Exception("ics size not equal the D size.");
                 }
@@ -422,8 +421,8 @@ namespace SADEL.Functions
                 m = grows;
             }
 
-            tstartp = Computation.NumericCalculation(tendentry, store).obj.ToDouble();
-            tendp = Computation.NumericCalculation(tstartentry, context).obj.ToDouble();
+            tstartp = Computation.NumericCalculation(tminentry, store).obj.ToDouble();
+            tendp = Computation.NumericCalculation(tmaxentry, context).obj.ToDouble();
             // One is added to intvls. For tmin=0, tmax=10 and intvls=9 this gives deltaI=10,
             // deltatp=1 and 10 rows in sol.
             double deltaI = Computation.NumericCalculation(intvlsentry, context).obj.ToDouble() + 1;
@@ -434,7 +433,7 @@ namespace SADEL.Functions
 
             for (int i = 1; i <= n; i++)
             {
-                z[i] = ticsevaluated.unit[i - 1, 0].obj.ToDouble();
+                z[i] = icsevaluated.unit[i - 1, 0].obj.ToDouble();
                 // z1 receives the absolute values of the initial state.
                 z1[i] = Math.Abs(z[i]);
             }
@@ -511,18 +510,18 @@ namespace SADEL.Functions
             Definition ierDef = new Definition("ier", new Term[] { }, Entry.Create(((TNumber)(double)ier).obj.ToTerms()));
             store.AddDefinition(ierDef);
 
-            TMatrix m1 = new TMatrix(new TNumber[(int)deltaI, n + m + 1]);
+            TMatrix table = new TMatrix(new TNumber[(int)deltaI, n + m + 1]);
             for (int i = 0; i < (int)deltaI; i++)
             {
                 for (int j = 0; j < n + m + 1; j++)
                 {
-                    m1.unit.SetValue((TNumber)ctx.sol[i, j], i, j);
+                    table.unit.SetValue((TNumber)ctx.sol[i, j], i, j);
                 }
             }
 
             // The result is a deltaI × (1+n+m) matrix. Rows that the output callback never reached
             // stay zero apart from row 0.
-            result = ((BaseEntry)m1).ToTerms();
+            result = ((BaseEntry)table).ToTerms();
 
             return true;
         }
