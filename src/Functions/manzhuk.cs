@@ -95,7 +95,7 @@ namespace SADEL.Functions
                 zz.unit.SetValue((TNumber)z[i], i - 1, 0);
             }
 
-            Entry zzentry = Entry.Create(((BaseEntry)zz).ToTerms());
+            Entry zzentry = Entry.Create(zz.ToTerms());
 
             if (ctx.rj1used)
             {
@@ -106,7 +106,7 @@ namespace SADEL.Functions
                     pxpx.unit.SetValue((TNumber)px[i], i - 1, 0);
                 }
 
-                Entry pxpxentry = Entry.Create(((BaseEntry)pxpx).ToTerms());
+                Entry pxpxentry = Entry.Create(pxpx.ToTerms());
 
                 // With J1, G is called as G(t, z, px), and its result is used as f without change.
                 ctx.G.Items[0] = tentry;
@@ -507,7 +507,7 @@ namespace SADEL.Functions
 
             // The solver's final ier is written back as the worksheet variable ier, so it can be
             // read after the call.
-            Definition ierDef = new Definition("ier", new Term[] { }, Entry.Create(((TNumber)(double)ier).obj.ToTerms()));
+            Definition ierDef = new Definition("ier", new Term[] { }, Entry.Create(((TNumber)ier).obj.ToTerms()));
             store.AddDefinition(ierDef);
 
             TMatrix table = new TMatrix(new TNumber[(int)deltaI, n + m + 1]);
@@ -521,7 +521,7 @@ namespace SADEL.Functions
 
             // The result is a deltaI × (1+n+m) matrix. Rows that the output callback never reached
             // stay zero apart from row 0.
-            result = ((BaseEntry)table).ToTerms();
+            result = table.ToTerms();
 
             return true;
         }
