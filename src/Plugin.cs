@@ -47,7 +47,7 @@ namespace SADEL
         public TermInfo[] GetTermsHandled(SessionProfile sessionProfile)
         {
             // One TermInfo per registered variant, in the host's current language.
-            return _functions.Select(func => func.GetTermInfo(sessionProfile.CurrentLanguage.Abbr)).ToList().ToArray();
+            return _functions.Select(func => func.GetTermInfo(sessionProfile.CurrentLanguage.Abbr)).ToArray();
         }
 
         /// <summary>
@@ -95,14 +95,12 @@ namespace SADEL
             {
                 // Build is read as days after 2000-01-01 and Revision as two-second units after
                 // midnight. For example, Revision 1800 adds 3600 s, which is one hour.
-                Version v1 = Assembly.GetExecutingAssembly().GetName().Version;
-                var build = v1.Build;
-                var revision = v1.Revision;
-                DateTime v2 = new DateTime(2000, 1, 1);
-                v2 = v2.AddDays(build);
-                v2 = v2.AddSeconds(2 * revision);
+                Version version = Assembly.GetExecutingAssembly().GetName().Version;
+                DateTime buildDate = new DateTime(2000, 1, 1);
+                buildDate = buildDate.AddDays(version.Build);
+                buildDate = buildDate.AddSeconds(2 * version.Revision);
 
-                LogInfo(string.Format("{0}, version {1}, {2} {3}", AssemblyTitle, v1, v2.ToLongDateString(), v2.ToLongTimeString()));
+                LogInfo(string.Format("{0}, version {1}, {2} {3}", AssemblyTitle, version, buildDate.ToLongDateString(), buildDate.ToLongTimeString()));
                 LogInfo("[Plugin.Initialize()] Is64Bit() = " + Is64Bit);
 
                 foreach (Type t in Assembly.GetExecutingAssembly().GetTypes())
