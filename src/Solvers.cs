@@ -25,7 +25,7 @@ namespace SADEL {
                                 , int nip, double[] ar, int[] ip, double ah, ref int ier)
         {
             int i, j, k, l, jp, m1, m2, m3, m4, m5, m6, m7, m8, m9, m10, m11, m12, m13, m14, m15, m16, m17, m18, m19, m20;
-            double f, d, p = 0, eps = 1.0E-200, h;
+            double f, d, zero = 0, tiny = 1.0E-200, h;
             // The permutation starts as the identity, so rows that never swap keep their own
             // index.
             for (i = nip + 1; i <= nip + n; i++) ip[i] = i - nip;
@@ -51,11 +51,11 @@ namespace SADEL {
                 m18 = m7 - n;
                 m19 = m10;
                 m20 = na11 + jp;
-                d = p;
+                d = zero;
                 i = jp;
                 for (j = m7; j <= m5; j++)
                 {
-                    h = p;
+                    h = zero;
                     if (jp != 1)
                     {
                         m17 += 1;
@@ -108,12 +108,12 @@ namespace SADEL {
                     }
                     for (j = m9; j <= m5; j++)
                     {
-                        if (fabs(ar[m7]) < eps) goto L0;
+                        if (fabs(ar[m7]) < tiny) goto L0;
                         ar[j] /= ar[m7];
                     }
                     for (j = m12; j <= m15; j += n)
                     {
-                        h = p;
+                        h = zero;
                         if (jp != 1)
                         {
                             m19 += n;
@@ -142,7 +142,7 @@ namespace SADEL {
                 // The right-hand side is read through the pivot permutation. This is how the row
                 // swaps made during factorisation reach the solve.
                 m7 = nb + ip[k + nip];
-                h = p;
+                h = zero;
                 if (k != 1)
                 {
                     m9 = k + nj;
@@ -168,7 +168,7 @@ namespace SADEL {
             for (k = n; k >= 1; k--)
             {
                 m4 -= 1;
-                h = p;
+                h = zero;
                 m8 = n * k - n + k + nj;
                 if (k != n)
                 {
@@ -181,7 +181,7 @@ namespace SADEL {
                         m6 -= 1;
                     }
                 }
-                if (fabs(ar[m8]) < eps) goto L0;
+                if (fabs(ar[m8]) < tiny) goto L0;
                 ar[m4] = (ar[m5] - h) / ar[m8];
                 m5 -= 1;
             }
@@ -206,7 +206,7 @@ namespace SADEL {
             int i, j, k, l, jp, m1, m2, m3, m5, m6, m7, m8, m9, m10, m11, m12, m13, m14, m15, m16, m17, m18, m19
                         , m20, m21, m22, m23, m24, m25, m26, mp1, mp2, mp3, mp4, mp5, mp6, mp7;
             double d , f, h;
-            double p = 0, eps = 1.0E-200;
+            double zero = 0, tiny = 1.0E-200;
             for (i = nip + 1; i <= nip + n; i++) ip[i] = i - nip;
             for (i = nip1 + 1; i <= nip1 + n; i++) ip[i] = i - nip1;
             m1 = (n - 1) * n;
@@ -238,11 +238,11 @@ namespace SADEL {
                 m22 = m3 + jp + na12;
                 mp3 = 1 - n + na12;
                 mp5 = jp + na11;
-                d = p;
+                d = zero;
                 i = jp;
                 for (j = m9; j <= m7; j++)
                 {
-                    h = p;
+                    h = zero;
                     if (jp != 1)
                     {
                         mp2 += 1;
@@ -271,7 +271,7 @@ namespace SADEL {
                 // rows, using a21*ah times the derivative block.
                 for (j = m20; j <= m21; j++)
                 {
-                    h = p;
+                    h = zero;
                     if (jp != 1)
                     {
                         mp4 += 1;
@@ -315,12 +315,12 @@ namespace SADEL {
                     }
                     for (j = m11; j <= m7; j++)
                     {
-                        if (fabs(ar[m9]) < eps) goto L0;
+                        if (fabs(ar[m9]) < tiny) goto L0;
                         ar[j] /= ar[m9];
                     }
                     for (j = m13; j <= m2; j += n)
                     {
-                        h = p;
+                        h = zero;
                         if (jp != 1)
                         {
                             m18 += n;
@@ -341,14 +341,14 @@ namespace SADEL {
                 }
                 for (j = m20; j <= m21; j++)
                 {
-                    if (fabs(ar[m9]) < eps) goto L0;
+                    if (fabs(ar[m9]) < tiny) goto L0;
                     ar[j] /= ar[m9];
                 }
                 // The upper coupling block uses a12*ah. Its entries later feed the reduced second
                 // block.
                 for (j = mp1; j <= m22; j += n)
                 {
-                    h = p;
+                    h = zero;
                     if (jp != 1)
                     {
                         mp3 += n;
@@ -393,11 +393,11 @@ namespace SADEL {
                 m25 = jp + na21;
                 m26 = m1 + jp + na21;
                 mp3 = m6 + 1 + na12;
-                d = p;
+                d = zero;
                 i = jp;
                 for (j = m9; j <= m7; j++)
                 {
-                    h = p;
+                    h = zero;
                     if (jp != 1)
                     {
                         mp2 += 1;
@@ -463,12 +463,12 @@ namespace SADEL {
                     }
                     for (j = m11; j <= m7; j++)
                     {
-                        if (fabs(ar[m9]) < eps) goto L0;
+                        if (fabs(ar[m9]) < tiny) goto L0;
                         ar[j] /= ar[m9];
                     }
                     for (j = m13; j <= m2; j += n)
                     {
-                        h = p;
+                        h = zero;
                         if (jp != 1)
                         {
                             m18 += n;
@@ -511,7 +511,7 @@ namespace SADEL {
                          , double[] ar, int[] ip, double a11, double a12, double a21, double a22, double ah, ref int ier)
         {
             int i, j, m1, m2, m3, m4, m6, m7, m8, m9, m10, m12;
-            double p = 0, eps = 1.0E-200, h;
+            double zero = 0, tiny = 1.0E-200, h;
             m6 = (n - 1) * n;
             m3 = 2 * n;
             for (i = 1; i <= m; i++) ar[i + nxr] = ar[i + nbxp];
@@ -520,7 +520,7 @@ namespace SADEL {
             for (i = 1; i <= n; i++)
             {
                 m8 = nb + ip[i + nip];
-                h = p;
+                h = zero;
                 if (i != 1)
                 {
                     m9 = i + nj;
@@ -545,7 +545,7 @@ namespace SADEL {
             for (i = 1; i <= n; i++)
             {
                 m8 = nb1 + ip[i + nip1];
-                h = p;
+                h = zero;
                 if (i != 1)
                 {
                     m9 = i + nj1; m1 = n * i - m3 + m9; m10 = nzr1 + 1;
@@ -575,7 +575,7 @@ namespace SADEL {
             for (i = n; i >= 1; i--)
             {
                 m4--;
-                h = p;
+                h = zero;
                 m1 = n * i - n + i + nj1;
                 if (i != n)
                 {
@@ -588,7 +588,7 @@ namespace SADEL {
                         m2--;
                     }
                 }
-                if (fabs(ar[m1]) < eps) goto L0;
+                if (fabs(ar[m1]) < tiny) goto L0;
                 ar[m4] = (ar[m9] - h) / ar[m1];
                 m9--;
             }
@@ -597,7 +597,7 @@ namespace SADEL {
             for (i = n; i >= 1; i--)
             {
                 m4--;
-                h = p;
+                h = zero;
                 m1 = n * i - n + i + nj;
                 if (i != n)
                 {
@@ -616,7 +616,7 @@ namespace SADEL {
                     h += ar[m9] * ar[j + ndz1];
                     m9 += n;
                 }
-                if (fabs(ar[m1]) < eps) goto L0;
+                if (fabs(ar[m1]) < tiny) goto L0;
                 ar[m4] = (ar[m7] - h) / ar[m1];
                 m7--;
             }
@@ -718,11 +718,11 @@ namespace SADEL {
                 for (i = 1; i <= 20; i++)
                 {
                     w2 = w * w;
-                    w1 = w2 - 2.0E0;
+                    w1 = w2 - two;
                     w2 = w1 * (-.3E0);
                     w = w + w2;
                 }
-                epsMach = sixteen * (fabs(w1) + fabs(w2)) / 2.0E0;
+                epsMach = sixteen * (fabs(w1) + fabs(w2)) / two;
                 // The square root of the epsilon is used as the relative finite-difference
                 // increment, as the Newton convergence threshold on corrMax and as the "near
                 // exact" error floor in the step-growth ladder.
@@ -933,7 +933,7 @@ namespace SADEL {
                 // If the step would land within half a step of the requested output time, h is
                 // shortened to hit it exactly. The same applies to tk below. atOutput then
                 // suppresses step growth for this step.
-                if(t + h / 2.0E0 >= tkv)
+                if(t + h / two >= tkv)
                 {
                     if(fabs(tStart - tkv) >= tTol)
                     {
@@ -942,7 +942,7 @@ namespace SADEL {
                     }
                     atOutput = 1;
                 }
-                if(t + h / 2.0E0 >= tk)
+                if(t + h / two >= tk)
                 {
                     if(fabs(tStart - tk) >= tTol)
                     {
@@ -955,7 +955,7 @@ namespace SADEL {
                 forced = 0;
                 // tkv is reset beyond tk before every attempt, so fout must assign the next output
                 // time on each call. Otherwise no later step stops at an output point.
-                tkv = 2.0E0 * tk;
+                tkv = two * tk;
                 resMax0 = zero;
                 corrMax = zero;
                 slowConv = 0;
@@ -1026,39 +1026,39 @@ namespace SADEL {
                     r1 = y0 - y1;
                     r6 = y1 - y2;
                     r11 = y2 - y3;
-                    if(y0 < 0.0) s1 = 1;
+                    if(y0 < zero) s1 = 1;
                     else s1 = 0;
-                    if(y1 < 0.0) s2 = 1;
+                    if(y1 < zero) s2 = 1;
                     else s2 = 0;
                     if(s1 != s2) sg1 = 1;
                     w1 = fabs(y0);
                     w2 = fabs(y1);
                     if(w1 < w2) w1 = w2;
-                    w2 = 0.0E0;
+                    w2 = zero;
                     if(w1 > tiny)
                         w2 = fabs(r1 / w1);
                     if(w2 < epsMach) sg1 = 0;
-                    if(y1 < 0.0) s1 = 1;
+                    if(y1 < zero) s1 = 1;
                     else s1 = 0;
-                    if(y2 < 0.0) s2 = 1;
+                    if(y2 < zero) s2 = 1;
                     else s2 = 0;
                     if(s1 != s2) sg2 = 1;
                     w1 = fabs(y1);
                     w2 = fabs(y2);
                     if(w1 < w2) w1 = w2;
-                    w2 = 0.0E0;
+                    w2 = zero;
                     if(w1 > tiny)
                         w2 = fabs(r6 / w1);
                     if(w2 < epsMach) sg2 = 0;
-                    if(y2 < 0.0) s1 = 1;
+                    if(y2 < zero) s1 = 1;
                     else s1 = 0;
-                    if(y3 < 0.0) s2 = 1;
+                    if(y3 < zero) s2 = 1;
                     else s2 = 0;
                     if(s1 != s2) sg3 = 1;
                     w1 = fabs(y2);
                     w2 = fabs(y3);
                     if(w1 < w2) w1 = w2;
-                    w2 = 0.0E0;
+                    w2 = zero;
                     if(w1 > tiny)
                         w2 = fabs(r11 / w1);
                     if(w2 < epsMach) sg3 = 0;
@@ -1532,7 +1532,7 @@ namespace SADEL {
                     if (corrMax < epsRoot) goto L18;
                     if (ip[1] != 2)
                     {
-                        if ((corrRatio < tiny && h > 4.0 * hmn) || (corrRatio < tenth && h > 4.0 * hmn && slowConv != 1))
+                        if ((corrRatio < tiny && h > four * hmn) || (corrRatio < tenth && h > four * hmn && slowConv != 1))
                             goto L26;
                         slowCount++;
                         if (slowCount >= 2)
@@ -1752,7 +1752,7 @@ namespace SADEL {
                             if (corrMax < epsRoot) goto L21;
                             if (ip[1] != 2)
                             {
-                                if ((corrRatio < tiny && h > 4.0 * hmn) || (corrRatio < tenth && h > 4.0 * hmn && slowConv != 1))
+                                if ((corrRatio < tiny && h > four * hmn) || (corrRatio < tenth && h > four * hmn && slowConv != 1))
                                     goto L26;
                                 slowCount++;
                                 if (slowCount >= 2)
@@ -1837,7 +1837,7 @@ namespace SADEL {
                 ip[5] = ip[5] + 1;
                 // An error rejection halves h while h is above 4*hmn. Near the minimum step, the
                 // result is accepted through the current mode's accept path instead.
-                if (h > 4.0 * hmn) goto L30;
+                if (h > four * hmn) goto L30;
                 if (mode != 0) goto L7;
                 goto L13;
                 L23: ;
@@ -1857,11 +1857,11 @@ namespace SADEL {
                 {
                     // nbad = 2 at a step near hmn retries the Jacobian assembly with the residual
                     // already evaluated, instead of rejecting the step.
-                    if (nbad == 2 && (h <= 2.0 * hmn && call == 1)) goto L16;
-                    if (nbad == 2 && (h <= 2.0 * hmn && call == 2)) goto L17;
+                    if (nbad == 2 && (h <= two * hmn && call == 1)) goto L16;
+                    if (nbad == 2 && (h <= two * hmn && call == 2)) goto L17;
                     goto L28;
                 }
-                if (nbad == 2 && h <= 2.0 * hmn)
+                if (nbad == 2 && h <= two * hmn)
                     goto L20;
                 L28 : ;
                 // Reaching the minimum step ends the integration, which then reports ier (7 unless
