@@ -634,8 +634,8 @@ namespace SADEL {
         /// nm selects the formula: 1 to 3 fix it, and 4 lets the error tests switch between the
         /// second and third formulas. ncon 0 or 2 is a fresh start, where 2 keeps the caller's z
         /// and px as given. Entering with ier = -1 requests finite-difference Jacobians. On return
-        /// ier is 0 for success, 1 to 6 for a rejected argument, or 8 for a singular matrix. Any
-        /// nonzero ier makes fout receive ncon = -1.
+        /// ier is 0 for success, 1 to 6 for a rejected argument, 7 for a step that failed at the
+        /// minimum step, or 8 for a singular matrix. Any nonzero ier makes fout receive ncon = -1.
         /// </summary>
         static public void manzhuk(double[] z, double[] px, double[] z1, double[] xp1, double[] f, double[] rj1, double[] rj2
                                 , double t, double t0, double tk, double h, double hmn, double hmx, double eps, ref double tkv
