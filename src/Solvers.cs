@@ -1866,9 +1866,11 @@ namespace SADEL {
                 L28 : ;
                 // Reaching the minimum step ends the integration, which then reports ier (7 unless
                 // a singular matrix set 8) and calls fout with ncon = -1.
-                if (h <= hmn && ier == 0) ier = 7;
                 if (h <= hmn)
+                {
+                    if (ier == 0) ier = 7;
                     goto L32;
+                }
                 if (retMode == 1)
                     mode = 1;
                 if (retMode == 2)
